@@ -23,7 +23,8 @@ namespace VISAExample.Tests
 			form = new VisaExample();
 			form.Show();
 			Application.DoEvents();
-			// A message box runs its own loop, in which this timer reads its text and closes it.
+			// A message box runs its own loop, in which this timer reads its text (kept by Mono in
+			// msgbox_text) and closes it.
 			closer.Interval = 50;
 			closer.Tick += new EventHandler(CloseMessageBox);
 			closer.Start();
