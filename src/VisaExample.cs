@@ -415,7 +415,8 @@ namespace VISAExample
 				if (USBType.Checked) myaddr = usbaddr.Text.ToUpper() + "::0::INSTR";
 				if (LANType.Checked) myaddr = lanaddr.Text + "::inst0::INSTR";
 			
-				errorStatus = visa32.viOpenDefaultRM(out videfaultRM);
+				// Opened once and reused by every later open, so a reopen or a failed open leaves none behind.
+				if (videfaultRM == 0) errorStatus = visa32.viOpenDefaultRM(out videfaultRM);
 				errorStatus = visa32.viOpen(videfaultRM, myaddr, 0, 0, out vi);
 					
 				// Check for opening error
@@ -466,6 +467,7 @@ namespace VISAExample
 						lanaddr.Text = "TCPIP0::<IP>";
 						lanaddr.Refresh();
 					}
+					errorStatus = visa32.viClose(vi);
 					connected=false;
 					return false;
 				}
