@@ -299,7 +299,7 @@ namespace VISAExample
 
 				// Check Trigger delay and sample count to calculate total time
 				SendCmd("TRIGger:DELay?");
-				TotTime = Convert.ToDouble(GetData());
+				TotTime = Convert.ToDouble(GetData(), System.Globalization.CultureInfo.InvariantCulture);
 				SendCmd("SAMPle:COUNt?");
 				ReturnedData = GetData();
 
