@@ -374,7 +374,7 @@ namespace VISAExample
 				// Builds a VISA scan format such as "%10zb" for 10 readings: a definite-length
 				// binary block read into values as 32-bit floats. The count and the array length
 				// both come from SampleSize, so they must stay equal.
-				mask = "%" + (SampleSize).ToString() + "zb";
+				mask = "%" + SampleSize.ToString() + "zb";
 				// DATA:REMove? returns the readings and also deletes them from the meter's memory.
 				SendCmd("DATA:REMove? " + SampleSize);
 				errorStatus = visa32.viScanf(vi, mask, values);
@@ -545,7 +545,7 @@ namespace VISAExample
 				// The error reply is "number,message"; it is split at the first comma. A reply
 				// without a comma throws, and the program ends.
 				err = Convert.ToInt16(myCmd.Substring(0, myCmd.IndexOf(",")));
-				myCmd = myCmd.Substring(myCmd.IndexOf(",")+1, myCmd.Length - Convert.ToInt16(myCmd.IndexOf(","))-1); 
+				myCmd = myCmd.Substring(myCmd.IndexOf(",")+1, myCmd.Length - myCmd.IndexOf(",")-1); 
 				// Drains the error queue until code 0. Any error found clears status and exits the
 				// process.
 				while (err!=0)
@@ -556,7 +556,7 @@ namespace VISAExample
 					SendCmd("SYSTem:ERRor?");
 					myCmd = GetData();
 					err = Convert.ToInt16(myCmd.Substring(0, myCmd.IndexOf(",")));
-					myCmd = myCmd.Substring(myCmd.IndexOf(",")+1, myCmd.Length - Convert.ToInt16(myCmd.IndexOf(","))-1); 
+					myCmd = myCmd.Substring(myCmd.IndexOf(",")+1, myCmd.Length - myCmd.IndexOf(",")-1); 
 					ErrorFound=true;
 				}
 		
