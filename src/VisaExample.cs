@@ -318,7 +318,7 @@ namespace VISAExample
 
 		public void Readings()
 		{
-			short ESE;
+			short status;
 			int SampleSize;
 			int i;
 			try
@@ -326,7 +326,7 @@ namespace VISAExample
 				//Clear the list box
 				listBox1.Items.Clear();
 				
-				ESE = 0;
+				status = 0;
 				listBox1.Items.Add("Making measurements; please wait.");
 				listBox1.Items.Add("Measurement time is about: " + TotTime.ToString() + " seconds.");
 				listBox1.Refresh();
@@ -344,8 +344,8 @@ namespace VISAExample
                         // Bit 64 of the status byte is set only after *OPC sets the OPC event bit,
                         // which *ESE 1 and *SRE 32 in Setup route to the status byte. Setup must
                         // therefore run first, and the loop ends only when the bit is set.
-                        errorStatus = visa32.viReadSTB(vi, ref ESE);
-                    } while ((ESE & 64) != 64);
+                        errorStatus = visa32.viReadSTB(vi, ref status);
+                    } while ((status & 64) != 64);
 				}
 				
 				else
@@ -355,8 +355,8 @@ namespace VISAExample
                         // Reading *ESR? also clears the event register; the loop ends only on a
                         // value of exactly 1, the OPC bit alone.
                         SendCmd("*ESR?");
-					    ESE=Convert.ToInt16(GetData());
-					} while (ESE!=1);
+					    status=Convert.ToInt16(GetData());
+					} while (status!=1);
 				}
 
                 
@@ -536,27 +536,27 @@ namespace VISAExample
 			public void Check_Error(string msg)	
 		{
 			int err;
-			string myCmd;	
+			string errMsg;	
 			bool ErrorFound = false;
 			try
 			{
 				SendCmd("SYSTem:ERRor?");
-				myCmd = GetData();
+				errMsg = GetData();
 				// The error reply is "number,message"; it is split at the first comma. A reply
 				// without a comma throws, and the program ends.
-				err = Convert.ToInt16(myCmd.Substring(0, myCmd.IndexOf(",")));
-				myCmd = myCmd.Substring(myCmd.IndexOf(",")+1, myCmd.Length - myCmd.IndexOf(",")-1); 
+				err = Convert.ToInt16(errMsg.Substring(0, errMsg.IndexOf(",")));
+				errMsg = errMsg.Substring(errMsg.IndexOf(",")+1, errMsg.Length - errMsg.IndexOf(",")-1); 
 				// Drains the error queue until code 0. Any error found clears status and exits the
 				// process.
 				while (err!=0)
 				{
 					string s;
-					s = msg + "\nError Number: " + err + "," + myCmd;
+					s = msg + "\nError Number: " + err + "," + errMsg;
 					System.Windows.Forms.MessageBox.Show(s, "VISAExample"); 
 					SendCmd("SYSTem:ERRor?");
-					myCmd = GetData();
-					err = Convert.ToInt16(myCmd.Substring(0, myCmd.IndexOf(",")));
-					myCmd = myCmd.Substring(myCmd.IndexOf(",")+1, myCmd.Length - myCmd.IndexOf(",")-1); 
+					errMsg = GetData();
+					err = Convert.ToInt16(errMsg.Substring(0, errMsg.IndexOf(",")));
+					errMsg = errMsg.Substring(errMsg.IndexOf(",")+1, errMsg.Length - errMsg.IndexOf(",")-1); 
 					ErrorFound=true;
 				}
 		
