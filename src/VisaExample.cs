@@ -550,9 +550,7 @@ namespace VISAExample
 				// process.
 				while (err!=0)
 				{
-					string s;
-					s = msg + "\nError Number: " + err + "," + errMsg;
-					System.Windows.Forms.MessageBox.Show(s, "VISAExample"); 
+					System.Windows.Forms.MessageBox.Show(msg + "\nError Number: " + err + "," + errMsg, "VISAExample"); 
 					SendCmd("SYSTem:ERRor?");
 					errMsg = GetData();
 					err = Convert.ToInt16(errMsg.Substring(0, errMsg.IndexOf(",")));
